@@ -546,5 +546,30 @@ namespace BelriRel
                         finally { CloseHandle(handle); }
                     }
         }
+
+        /// <summary>
+        /// Asks each WELVITIA.Desktop that runs from root to close its window, then waits up to
+        /// 30 s for the WELVITIA processes of root to end. The last check is AssertNotRunning, so a
+        /// process that stays still fails with code 7.
+        /// </summary>
+        public static void CloseAndWait(string root)
+        {
+            string full = InstallerEngine.ValidateDestination(root);
+            foreach (var process in Process.GetProcessesByName("WELVITIA.Desktop"))
+                using (process)
+                {
+                    // A process that has exited or cannot be inspected is not asked; the wait
+                    // below still counts it.
+                    try { if (string.Equals(Path.GetDirectoryName(process.MainModule.FileName), full, StringComparison.OrdinalIgnoreCase)) process.CloseMainWindow(); }
+                    catch (InvalidOperationException) { }
+                    catch (System.ComponentModel.Win32Exception) { }
+                }
+            for (var waited = Stopwatch.StartNew(); waited.ElapsedMilliseconds < 30000; System.Threading.Thread.Sleep(250))
+            {
+                try { AssertNotRunning(root); return; }
+                catch (SetupFailure) { }
+            }
+            AssertNotRunning(root);
+        }
     }
 }
