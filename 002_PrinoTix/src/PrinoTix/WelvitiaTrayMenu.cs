@@ -8,7 +8,7 @@ namespace PrinoTix
     /// <summary>
     /// Borderless popup with open and quit buttons. It hides rather than closes.
     /// </summary>
-    public sealed class WelvitiaTrayMenu : Form {
+    public sealed partial class WelvitiaTrayMenu : Form {
         [DllImport("dwmapi.dll")]
         private static extern int DwmSetWindowAttribute(IntPtr window, int attribute, ref int value, int size);
 
