@@ -288,6 +288,37 @@ namespace WELVITIA.Tests {
             File.Delete(log);
         }
 
+        /// <summary>dist/, found above the test assembly.</summary>
+        internal static string Dist() {
+            for (var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); folder != null; folder = folder.Parent)
+                if (Directory.Exists(Path.Combine(folder.FullName, "dist", "app"))) return Path.Combine(folder.FullName, "dist");
+            throw new DirectoryNotFoundException("dist");
+        }
+
+        [Fact]
+        public void EmbeddedMetadataDescribesDistApp() {
+            var info = InstallerEngine.ReadInfo();
+            Assert.Equal("1.0.0", info.version);
+            Assert.Equal(1, info.releaseSequence);
+            Assert.Equal(10, info.files.Length);
+            Assert.Equal(Hash(Path.Combine(Dist(), "setup", "MicrosoftEdgeWebview2Setup.exe")), info.runtimeSha256);
+            string root = Path.GetFullPath(drive);
+            foreach (string name in ApplicationFiles.Files) {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, name)));
+                File.Copy(Path.Combine(Dist(), "app", name), Path.Combine(root, name));
+            }
+            InstallerEngine.VerifyInstallation(drive, info.files, true);
+            var bytes = File.ReadAllBytes(Path.Combine(root, "WELVITIA.Update.exe"));
+            bytes[bytes.Length / 2] ^= 1;
+            File.WriteAllBytes(Path.Combine(root, "WELVITIA.Update.exe"), bytes);
+            Assert.Contains("WELVITIA.Update.exe", Assert.Throws<InvalidDataException>(() => InstallerEngine.VerifyInstallation(drive, info.files, true)).Message);
+        }
+
+        [Fact]
+        public void WorkerRuntimeExitsFourWithoutWebView2() {
+            Assert.Equal(4, Run(typeof(InstallerEngine).Assembly.Location, "runtime").Item1);
+        }
+
         /// <summary>Runs a .NET program under mono and returns its exit code and standard error.</summary>
         internal static Tuple<int, string> Run(string exe, params string[] args) {
             var start = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args.Select(arg => "\"" + arg + "\""))) {
