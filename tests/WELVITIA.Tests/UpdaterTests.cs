@@ -1,6 +1,5 @@
 extern alias updater;
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Web.Script.Serialization;
 using Xunit;
@@ -13,10 +12,6 @@ namespace WELVITIA.Tests {
     public class UpdaterTests : IDisposable {
         readonly string temp = Path.Combine(Path.GetTempPath(), "welvitia-update-" + Guid.NewGuid().ToString("N"));
         public void Dispose() { if (Directory.Exists(temp)) Directory.Delete(temp, true); }
-
-        static void Link(string target, string link) {
-            using (var process = Process.Start("ln", "-s \"" + target + "\" \"" + link + "\"")) { process.WaitForExit(); Assert.Equal(0, process.ExitCode); }
-        }
 
         UpdateRequest Good() {
             string update = Path.Combine(temp, "profile", ".welvitia", "update", "desktop"), app = Path.Combine(temp, "app");
@@ -42,8 +37,8 @@ namespace WELVITIA.Tests {
                 r => File.WriteAllText(r.installer, "INSTALLER"),
                 r => File.Delete(Path.Combine(r.installRoot, "backend", "welvitia-backend.exe")),
                 r => File.Delete(Path.Combine(r.installRoot, "WELVITIA.Desktop.exe")),
-                r => { Link(r.installRoot, Path.Combine(temp, "linked")); r.installRoot = Path.Combine(temp, "linked"); },
-                r => Link(Path.Combine(r.installRoot, "WELVITIA.Desktop.exe"), Path.Combine(r.installRoot, "WELVITIA.Update.exe")),
+                r => { WorkerTests.Link(r.installRoot, Path.Combine(temp, "linked")); r.installRoot = Path.Combine(temp, "linked"); },
+                r => WorkerTests.Link(Path.Combine(r.installRoot, "WELVITIA.Desktop.exe"), Path.Combine(r.installRoot, "WELVITIA.Update.exe")),
             }) {
                 Assert.Throws<InvalidDataException>(() => DesktopUpdater.Verify(Changed(change)));
                 Directory.Delete(temp, true);

@@ -38,6 +38,10 @@ namespace WELVITIA.Tests {
             }).ToArray();
         }
 
+        internal static void Link(string target, string link) {
+            using (var process = Process.Start("ln", "-s \"" + target + "\" \"" + link + "\"")) { process.WaitForExit(); Assert.Equal(0, process.ExitCode); }
+        }
+
         [Fact]
         public void ValidateDestinationRefusesUnsafePathsAndNormalisesGoodOnes() {
             foreach (string bad in new[] { "Apps/WELVITIA", "C:foo", "C:/Apps/name./x", "C:/Apps/name /x", @"\\server\share\WELVITIA", "" })
@@ -46,9 +50,8 @@ namespace WELVITIA.Tests {
             Assert.Equal(Path.GetFullPath(drive + "/WELVITIA"), full);
             Assert.True(Path.IsPathRooted(full));
             Directory.CreateDirectory(Path.Combine(temp, "target"));
-            File.WriteAllText(Path.Combine(Path.GetFullPath(drive), "placeholder"), "");
             string link = Path.Combine(Path.GetFullPath(drive), "linked");
-            Assert.Equal(0, Process.Start("ln", "-s " + Path.Combine(temp, "target") + " " + link).WaitForExitCode());
+            Link(Path.Combine(temp, "target"), link);
             var error = Assert.Throws<InvalidDataException>(() => InstallerEngine.ValidateDestination(drive + "/linked/WELVITIA"));
             Assert.Contains("link", error.Message);
         }
@@ -331,9 +334,5 @@ namespace WELVITIA.Tests {
                 return Tuple.Create(process.ExitCode, error.Result);
             }
         }
-    }
-
-    static class ProcessExtensions {
-        public static int WaitForExitCode(this Process process) { using (process) { process.WaitForExit(); return process.ExitCode; } }
     }
 }
