@@ -3,6 +3,8 @@
 // build's version and release sequence; desktop-server writes a fresh host token to the profile,
 // serves a small page and /api/state on a free 127.0.0.1 port behind the token and the session
 // cookie that the desktop sends, and ends on "quit", on "update-accepted" or at the end of its input.
+// A setup package already in PROFILE/.welvitia/update/desktop/WELVITIA-Setup.exe at start stands in
+// for the real backend's download of a release: it is offered once, in a PRINOTIX_UPDATE line.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,11 +19,14 @@ using System.Threading;
 static class Program {
     static string Hex(byte[] bytes) { return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant(); }
 
+    static string ReleaseSequence(Assembly assembly) {
+        return (string)assembly.GetCustomAttributesData().First(a => a.AttributeType.FullName == typeof(AssemblyMetadataAttribute).FullName && (string)a.ConstructorArguments[0].Value == "ReleaseSequence").ConstructorArguments[1].Value;
+    }
+
     static int Main(string[] args) {
         if (args.Length == 1 && args[0] == "--release-identity") {
             var assembly = typeof(Program).Assembly;
-            string sequence = assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "ReleaseSequence").Value;
-            Console.WriteLine("{\"version\":\"" + assembly.GetName().Version.ToString(3) + "\",\"releaseSequence\":" + int.Parse(sequence) + "}");
+            Console.WriteLine("{\"version\":\"" + assembly.GetName().Version.ToString(3) + "\",\"releaseSequence\":" + int.Parse(ReleaseSequence(assembly)) + "}");
             return 0;
         }
         string profile = Environment.GetEnvironmentVariable("PRINOTIX_PROFILE");
@@ -45,6 +50,15 @@ static class Program {
             catch (ObjectDisposedException) { }
         }) { IsBackground = true }.Start();
         Console.WriteLine("PRINOTIX_READY {\"url\":\"http://127.0.0.1:" + port + "/\"}");
+        string installer = Path.GetFullPath(Path.Combine(profile, ".welvitia", "update", "desktop", "WELVITIA-Setup.exe"));
+        if (File.Exists(installer)) {
+            byte[] package = File.ReadAllBytes(installer);
+            Assembly release = Assembly.ReflectionOnlyLoad(package);
+            string sha256;
+            using (var hash = SHA256.Create()) sha256 = Hex(hash.ComputeHash(package));
+            Console.WriteLine("PRINOTIX_UPDATE {\"installer\":\"" + installer.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\",\"size\":" + package.Length + ",\"sha256\":\"" + sha256 +
+                "\",\"version\":\"" + release.GetName().Version.ToString(3) + "\",\"releaseSequence\":" + int.Parse(ReleaseSequence(release)) + "}");
+        }
         for (string line; (line = Console.ReadLine()) != null;) if (line == "quit" || line == "update-accepted") break;
         listener.Stop();
         return 0;
