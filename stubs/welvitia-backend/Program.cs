@@ -19,14 +19,18 @@ using System.Threading;
 static class Program {
     static string Hex(byte[] bytes) { return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant(); }
 
-    static string ReleaseSequence(Assembly assembly) {
-        return (string)assembly.GetCustomAttributesData().First(a => a.AttributeType.FullName == typeof(AssemblyMetadataAttribute).FullName && (string)a.ConstructorArguments[0].Value == "ReleaseSequence").ConstructorArguments[1].Value;
+    /// <summary>
+    /// The "version" and "releaseSequence" JSON fields of a build, read as attribute data so that
+    /// a package loaded for reflection only can be read too.
+    /// </summary>
+    static string ReleaseFields(Assembly assembly) {
+        string sequence = (string)assembly.GetCustomAttributesData().First(a => a.AttributeType.FullName == typeof(AssemblyMetadataAttribute).FullName && (string)a.ConstructorArguments[0].Value == "ReleaseSequence").ConstructorArguments[1].Value;
+        return "\"version\":\"" + assembly.GetName().Version.ToString(3) + "\",\"releaseSequence\":" + int.Parse(sequence);
     }
 
     static int Main(string[] args) {
         if (args.Length == 1 && args[0] == "--release-identity") {
-            var assembly = typeof(Program).Assembly;
-            Console.WriteLine("{\"version\":\"" + assembly.GetName().Version.ToString(3) + "\",\"releaseSequence\":" + int.Parse(ReleaseSequence(assembly)) + "}");
+            Console.WriteLine("{" + ReleaseFields(typeof(Program).Assembly) + "}");
             return 0;
         }
         string profile = Environment.GetEnvironmentVariable("PRINOTIX_PROFILE");
@@ -53,11 +57,10 @@ static class Program {
         string installer = Path.GetFullPath(Path.Combine(profile, ".welvitia", "update", "desktop", "WELVITIA-Setup.exe"));
         if (File.Exists(installer)) {
             byte[] package = File.ReadAllBytes(installer);
-            Assembly release = Assembly.ReflectionOnlyLoad(package);
             string sha256;
             using (var hash = SHA256.Create()) sha256 = Hex(hash.ComputeHash(package));
             Console.WriteLine("PRINOTIX_UPDATE {\"installer\":\"" + installer.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\",\"size\":" + package.Length + ",\"sha256\":\"" + sha256 +
-                "\",\"version\":\"" + release.GetName().Version.ToString(3) + "\",\"releaseSequence\":" + int.Parse(ReleaseSequence(release)) + "}");
+                "\"," + ReleaseFields(Assembly.ReflectionOnlyLoad(package)) + "}");
         }
         for (string line; (line = Console.ReadLine()) != null;) if (line == "quit" || line == "update-accepted") break;
         listener.Stop();
