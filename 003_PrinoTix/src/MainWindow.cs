@@ -372,8 +372,11 @@ namespace PrinoTix {
                 Log(error.ToString());
                 splash.Visible = false;
                 WelvitiaDialog.Show(this, "Не удалось открыть WELVITIA", "Перезапустите приложение. Если это не поможет, обратитесь в поддержку — ваши сохранённые данные остаются в профиле.", error.Message, "Понятно", null);
-                // On any startup failure the backend is stopped too.
+                // On any startup failure the backend is stopped too, as in a shutdown, so its exit
+                // raises no second dialog; the window may then close without further checks.
+                shuttingDown = true;
                 await StopBackend();
+                allowClose = true;
             }
         }
         /// <summary>
@@ -506,6 +509,8 @@ namespace PrinoTix {
         /// request.json.error. The poll allows 100 × 100 ms, about 10 s.
         /// </summary>
         async Task PrepareUpdate(string payload) {
+            // A request refused while an accepted update runs must not clear that update.
+            var updateInProgress = updating;
             try {
                 if (updating || shuttingDown) throw new InvalidOperationException("Приложение уже завершается");
                 var request = new JavaScriptSerializer().Deserialize<UpdateRequest>(payload);
@@ -534,7 +539,7 @@ namespace PrinoTix {
                 SendBackendLine("update-accepted");
             }
             catch (Exception error) {
-                updating = false;
+                updating = updateInProgress;
                 Log("Update: " + error);
                 // Wrapped because the input channel may not exist; a failed reply is dropped.
                 try { SendBackendLine("update-rejected"); } catch { }
@@ -613,7 +618,7 @@ namespace PrinoTix {
             try {
                 var handler = ExternalAddressRequested;
                 // A subscriber replaces the default browser launch.
-                if (handler != null) handler(address); else Process.Start(new ProcessStartInfo(address) { UseShellExecute = true });
+                if (handler != null) handler(address); else using (Process.Start(new ProcessStartInfo(address) { UseShellExecute = true })) { }
             } catch (Exception error) {
                 Log("Browser: " + error.Message);
                 BeginInvoke(new Action(() => WelvitiaDialog.Show(this, "Не удалось открыть браузер", "Проверьте, выбран ли браузер по умолчанию в настройках Windows. Затем повторите действие.", error.Message, "Понятно", null)));

@@ -196,9 +196,10 @@ namespace PrinoTix {
                         catch { }
                     }
                 });
-                // The waiter captures its own copy of the handle, so later changes to the field do
-                // not affect it.
+                // The waiter takes over the handle and closes it once the exit code is read, so
+                // Dispose never closes a handle that is still being waited on.
                 IntPtr child = process;
+                process = IntPtr.Zero;
                 Task.Run(() => {
                     // uint.MaxValue waits with no time limit.
                     WaitForSingleObject(child, uint.MaxValue);
@@ -206,6 +207,7 @@ namespace PrinoTix {
                     // The exit code is only published here, so Running stays true until the
                     // process has actually ended. A job termination reports 130.
                     lock (gate) { running = false; exitCode = (int)code; }
+                    CloseHandle(child);
                 });
                 // One-shot timer. The default of 600000 ms stops the command after ten minutes.
                 if (timeoutMs > 0) timeout = new System.Threading.Timer(_ => Stop(), null, timeoutMs, Timeout.Infinite);

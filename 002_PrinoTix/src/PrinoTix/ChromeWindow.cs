@@ -123,9 +123,9 @@ public class ChromeWindow : Form
 
     private Button? CaptionButtonAt(Point point)
     {
-        // The right bound is the window width minus the left frame offset of the client area. This
-        // keeps points in the right-hand frame border from counting as a button.
-        if (close == null || point.Y < 0 || point.Y >= caption.Height || point.X >= Width - (PointToScreen(Point.Empty).X - Left)) return null;
+        // The right bound is the client width. This keeps points in the right-hand frame border
+        // from counting as a button.
+        if (close == null || point.Y < 0 || point.Y >= caption.Height || point.X >= ClientSize.Width) return null;
         // Buttons are tested right to left. The first one whose left edge is at or before X wins,
         // so each button owns the strip from its left edge up to the next button.
         foreach (var button in new[] { close, maximize, minimize })
