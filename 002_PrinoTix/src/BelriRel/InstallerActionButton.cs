@@ -73,17 +73,17 @@ public sealed class InstallerActionButton : Button {
   private void Step(double dt) {
     // Settings can change mid-animation; Animate then snaps to rest and stops the timer.
     if(!MotionAllowed) { Animate(); return; }
-    double tx=pressed?.94:(hover?1.06:1);
+    double tx=pressed?SettingsSwitchStyle.PressX:(hover?SettingsSwitchStyle.HoverScale:1);
     // Pressing squashes the height more than the width (.88 against .94).
-    double ty=pressed?.88:tx;
-    double stiffness=pressed?700:(hover?240:170);
-    double damping=pressed?28:(hover?16:22);
+    double ty=pressed?SettingsSwitchStyle.PressY:tx;
+    double stiffness=pressed?SettingsSwitchStyle.PressStiffness:(hover?SettingsSwitchStyle.HoverStiffness:SettingsSwitchStyle.ReturnStiffness);
+    double damping=pressed?SettingsSwitchStyle.PressDamping:(hover?SettingsSwitchStyle.HoverDamping:SettingsSwitchStyle.ReturnDamping);
     // Two half steps, updating velocity before position, keep the stiff pressed spring stable. The
     // largest substep is 1/60 s.
     double substep=dt/2;
     for(int i=0;i<2;i++) {
       vx+=((tx-x)*stiffness-vx*damping)*substep;
-      vy+=((ty-y)*stiffness*1.12-vy*damping)*substep;
+      vy+=((ty-y)*stiffness*SettingsSwitchStyle.YStiffness-vy*damping)*substep;
       x+=vx*substep; y+=vy*substep;
     }
     double target=hover?1:0;

@@ -62,9 +62,9 @@ namespace BelriRel {
   void Set(InstallerState state,string title=null,string detail=null){ State=state; report(state,title,detail,state==InstallerState.Complete?1:-1); }
   /// <summary>
   /// Worker code 7 and 4 get their own states and everything else is Failed. Details are clipped to
-  /// the same 16384 characters as captured output.
+  /// OutputLimit characters, as captured output is.
   /// </summary>
-  void Fail(int code,string details){ failed=true; diagnostic((details??"").Length<=16384?(details??""):(details??"").Substring(0,16384)+"\n[output truncated]"); Set(code==7?InstallerState.Busy:code==4?InstallerState.NeedsRuntime:InstallerState.Failed); }
+  void Fail(int code,string details){ failed=true; diagnostic((details??"").Length<=SetupUiProcessRunner.OutputLimit?(details??""):(details??"").Substring(0,SetupUiProcessRunner.OutputLimit)+"\n[output truncated]"); Set(code==7?InstallerState.Busy:code==4?InstallerState.NeedsRuntime:InstallerState.Failed); }
   /// <summary>
   /// The app must be closed before anything changes. Runtime probe code 4 means the runtime is
   /// missing, and any other non-zero code stops setup. The bootstrap runs only after consent and a
