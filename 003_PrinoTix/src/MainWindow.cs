@@ -331,12 +331,12 @@ namespace PrinoTix {
                 // yet, a MutationObserver adds the class as soon as it appears and then
                 // disconnects.
                 await view.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(@"window.__PRINOTIX__=true;window.__WELVITIA_NATIVE_BROWSER__=true;window.__WELVITIA_UI_READY__=false;window.__WELVITIA_STARTUP_STAGE__='interface';(()=>{const mark=()=>{if(!document.documentElement)return false;document.documentElement.classList.add('desktop-host');return true;};if(!mark()){const observer=new MutationObserver(()=>{if(mark())observer.disconnect();});observer.observe(document,{childList:true,subtree:true});}})();");
-                var previewFailureLoaded = false;
+                var errorPageLoaded = false;
                 // Records whether the latest navigation loaded an error page, so DOMContentLoaded
                 // does not start the reveal for it.
-                view.CoreWebView2.ContentLoading += (sender, e) => { if (e.NavigationId == latestNavigation) previewFailureLoaded = e.IsErrorPage; };
+                view.CoreWebView2.ContentLoading += (sender, e) => { if (e.NavigationId == latestNavigation) errorPageLoaded = e.IsErrorPage; };
                 view.CoreWebView2.DOMContentLoaded += async (sender, e) => {
-                    if (!previewFailureLoaded && e.NavigationId == latestNavigation && IsApplicationAddress(view.CoreWebView2.Source)) {
+                    if (!errorPageLoaded && e.NavigationId == latestNavigation && IsApplicationAddress(view.CoreWebView2.Source)) {
                         await RevealInitializedUi(e.NavigationId);
                     }
                 };
@@ -385,9 +385,8 @@ namespace PrinoTix {
         /// navigation is replaced or the page leaves the origin.
         /// </summary>
         async Task RevealInitializedUi(ulong navigation) {
-            var started = DateTime.UtcNow;
-            var deadline = started.AddSeconds(45);
-            var reachedDeadline = false;
+            var deadline = DateTime.UtcNow.AddSeconds(45);
+            var revealAfterError = false;
             try {
                 while (!shuttingDown && !IsDisposed && splash.Visible
                     && navigation == latestNavigation && IsApplicationAddress(view.CoreWebView2.Source)) {
@@ -416,9 +415,9 @@ namespace PrinoTix {
                 Log("Window initialization: " + error.Message);
                 // After an error, the UI is still revealed, without motion, but only if the same
                 // document is still current.
-                reachedDeadline = CurrentStartupDocument(navigation);
+                revealAfterError = CurrentStartupDocument(navigation);
             }
-            if (reachedDeadline) await ShowInitializedUi(navigation, false);
+            if (revealAfterError) await ShowInitializedUi(navigation, false);
         }
         bool CurrentStartupDocument(ulong navigation) {
             return !shuttingDown && !IsDisposed && view.CoreWebView2 != null
@@ -471,8 +470,7 @@ namespace PrinoTix {
                     // The view is made visible so it can paint and be captured, but the splash
                     // stays on top, so the user does not see it yet.
                     splash.BringToFront();
-                    var renderSettled = await WaitForStartupPaint();
-                    deliverMotion = renderSettled;
+                    deliverMotion = await WaitForStartupPaint();
                     if (!CurrentStartupDocument(navigation)) return;
                     if (deliverMotion) {
                         var motionSession = await view.CoreWebView2.ExecuteScriptAsync(
@@ -522,7 +520,7 @@ namespace PrinoTix {
                 var helperRoot = Path.Combine(profile, ".welvitia", "update", "desktop", "helpers", Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(helperRoot);
                 var helper = Path.Combine(helperRoot, "WELVITIA.Update.exe");
-                System.IO.File.Copy(Path.Combine(request.installRoot, "WELVITIA.Update.exe"), helper);
+                File.Copy(Path.Combine(request.installRoot, "WELVITIA.Update.exe"), helper);
                 var requestPath = Path.Combine(helperRoot, "request.json");
                 File.WriteAllText(requestPath, new JavaScriptSerializer().Serialize(request), Encoding.UTF8);
                 var info = new ProcessStartInfo(helper, "\"" + requestPath + "\"") { UseShellExecute = false, CreateNoWindow = true };

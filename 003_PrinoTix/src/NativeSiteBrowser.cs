@@ -344,8 +344,7 @@ public sealed class NativeSiteBrowser : IDisposable {
             // The earlier awaits may have let the UI switch tabs or issue a new command. Geometry
             // is applied only if the same id and seq are still active; otherwise the view stays
             // hidden.
-            var serializer = ui.CoreWebView2.ExecuteScriptAsync("(()=>{const s=window.WelvitiaNativeBrowser?.snapshot();return s?{scope:s.scope,active:s.active}:null})()");
-            var currentData = json.Deserialize<Dictionary<string, object>>(await serializer);
+            var currentData = json.Deserialize<Dictionary<string, object>>(await ui.CoreWebView2.ExecuteScriptAsync("(()=>{const s=window.WelvitiaNativeBrowser?.snapshot();return s?{scope:s.scope,active:s.active}:null})()"));
             if (currentData == null || Text(currentData, "scope") != scope || !currentData.ContainsKey("active") || currentData["active"] == null) { existing.View.Visible = false; return; }
             var currentActive = (Dictionary<string, object>)currentData["active"];
             if (Text(currentActive, "id") != id || (long)Number(currentActive, "seq") != existing.Sequence) { existing.View.Visible = false; return; }
@@ -455,14 +454,13 @@ public sealed class NativeSiteBrowser : IDisposable {
                 // Scope is checked on both sides of the snapshot so a page read under another
                 // account is never returned.
                 await Verify(expected, token);
-                string snapshotRaw = await core.ExecuteScriptAsync(Text(args, "snapshotScript"));
+                string snapshotJson = await core.ExecuteScriptAsync(Text(args, "snapshotScript"));
                 await Verify(expected, token);
-                string snapshotJson = snapshotRaw;
                 if (snapshotJson == "null") throw new InvalidOperationException("Страница не подтвердила снимок.");
-                var result2 = json.Deserialize<Dictionary<string, object>>(snapshotJson);
-                if (result2 != null && result2.ContainsKey("__welvitia_browser_error")) throw new InvalidOperationException(Text(result2, "__welvitia_browser_error"));
+                var snapshot = json.Deserialize<Dictionary<string, object>>(snapshotJson);
+                if (snapshot != null && snapshot.ContainsKey("__welvitia_browser_error")) throw new InvalidOperationException(Text(snapshot, "__welvitia_browser_error"));
                 await Publish(site);
-                return result2;
+                return snapshot;
             } finally { site.AgentPending = false; cancellation.Dispose(); }
         } finally { queue.Release(); }
     }
