@@ -79,7 +79,7 @@ namespace PrinoTix {
    Mutex gate=null;
    bool held=false;
    Process installed=null;
-   UpdateProgress d=null;
+   UpdateProgress progress=null;
    try{
     Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);
     if(args.Length!=1)throw new ArgumentException("Update request required");
@@ -97,7 +97,7 @@ namespace PrinoTix {
     if(!held)throw new IOException("WELVITIA was opened again; close it and retry");
     // From here the app has been stopped, so the failure path relaunches it.
     acquired=true;
-    d=new UpdateProgress();d.SetStatus("Проверяем обновление","Подготавливаем версию "+r.version);Verify(r);
+    progress=new UpdateProgress();progress.SetStatus("Проверяем обновление","Подготавливаем версию "+r.version);Verify(r);
     string uninstall="Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\WELVITIA";
     object oldVersion;
     // The old DisplayVersion is kept only when the registered InstallLocation is this install
@@ -105,10 +105,10 @@ namespace PrinoTix {
     using(var key=Registry.CurrentUser.OpenSubKey(uninstall))
      oldVersion=key==null||!string.Equals(Convert.ToString(key.GetValue("InstallLocation")),r.installRoot,StringComparison.OrdinalIgnoreCase)?null:key.GetValue("DisplayVersion");
     try{
-    d.SetStatus("Сохраняем предыдущую версию","Подготавливаем восстановление на случай ошибки");
+    progress.SetStatus("Сохраняем предыдущую версию","Подготавливаем восстановление на случай ошибки");
     string root=r.installRoot,backup=Path.Combine(Path.GetDirectoryName(requestPath),"backup");
     Action install=()=>{
-     d.SetStatus("Устанавливаем обновление","Заменяем файлы приложения");
+     progress.SetStatus("Устанавливаем обновление","Заменяем файлы приложения");
      var p=Process.Start(new ProcessStartInfo(r.installer,"/S /D="+r.installRoot){UseShellExecute=false,CreateNoWindow=true});
      try{
       if(!p.WaitForExit(300000)){p.Kill();p.WaitForExit();throw new TimeoutException("Installation timed out");}
@@ -116,7 +116,7 @@ namespace PrinoTix {
      }finally{p.Dispose();}
     };
     Action verify=()=>{
-     d.SetStatus("Проверяем установку","Проверяем файлы новой версии");
+     progress.SetStatus("Проверяем установку","Проверяем файлы новой версии");
      string exe=Path.Combine(r.installRoot,"WELVITIA.Desktop.exe");
      if(FileVersionInfo.GetVersionInfo(exe).FileVersion!=r.version+".0")throw new IOException("Installed version mismatch");
      CheckInstalledIdentity(r);
@@ -127,7 +127,7 @@ namespace PrinoTix {
      // Released before launch so the new instance can take the mutex. Clearing held keeps cleanup
      // from releasing it again.
      gate.ReleaseMutex();held=false;gate.Dispose();gate=null;
-     d.SetStatus("Открываем WELVITIA","Запускаем обновлённое приложение");
+     progress.SetStatus("Открываем WELVITIA","Запускаем обновлённое приложение");
      installed=Launch(r);
      // 600 polls of 100 ms give the new app about 60 s. Success only counts when the marker names
      // the launched process.
@@ -146,7 +146,7 @@ namespace PrinoTix {
      Thread.Sleep(10000);
      throw new IOException("Updated application did not start");
     };
-    Action restore=()=>d.SetStatus("Восстанавливаем WELVITIA","Возвращаем предыдущую версию приложения");
+    Action restore=()=>progress.SetStatus("Восстанавливаем WELVITIA","Возвращаем предыдущую версию приложения");
     ReplaceWithRollback(root,backup,install,verify,restore);
     }catch{
      if(oldVersion!=null){
@@ -157,7 +157,7 @@ namespace PrinoTix {
     }
     File.WriteAllText(requestPath+".result","ok");return 0;
    }catch(Exception ex){
-    if(d!=null){d.Dispose();d=null;}
+    if(progress!=null){progress.Dispose();progress=null;}
     if(requestPath!=null)try{File.WriteAllText(requestPath+".error",ex.ToString());}catch{}
     if(held){gate.ReleaseMutex();held=false;}
     // The app was stopped for the update, so whatever is installed after restore is started again.
@@ -167,7 +167,7 @@ namespace PrinoTix {
      ex.Message,"Понятно",null);
     return 1;
    }finally{
-    if(d!=null)d.Dispose();
+    if(progress!=null)progress.Dispose();
     if(held)gate.ReleaseMutex();
     if(gate!=null)gate.Dispose();
     if(installed!=null)installed.Dispose();
