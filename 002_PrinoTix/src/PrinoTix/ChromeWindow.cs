@@ -258,8 +258,8 @@ public class ChromeWindow : Form
         {
             // The extended top margin is caption height plus frame height plus padded border, all
             // taken at the window's DPI.
-            var caption=new Margins{Top=GetSystemMetricsForDpi(4,(uint)DeviceDpi)+GetSystemMetricsForDpi(33,(uint)DeviceDpi)+GetSystemMetricsForDpi(92,(uint)DeviceDpi)};
-            DwmExtendFrameIntoClientArea(Handle,ref caption);
+            var margins=new Margins{Top=GetSystemMetricsForDpi(4,(uint)DeviceDpi)+GetSystemMetricsForDpi(33,(uint)DeviceDpi)+GetSystemMetricsForDpi(92,(uint)DeviceDpi)};
+            DwmExtendFrameIntoClientArea(Handle,ref margins);
         }catch(DllNotFoundException){}catch(EntryPointNotFoundException){}
     }
     /// <summary>
@@ -397,9 +397,9 @@ public class ChromeWindow : Form
                 // The default procedure computes the side and bottom borders. The original top
                 // edge is then put back, so the client area starts at the window top and the app
                 // draws the caption itself.
-                int caption = Marshal.ReadInt32(m.LParam, 4);
+                int top = Marshal.ReadInt32(m.LParam, 4);
                 DefWndProc(ref m);
-                Marshal.WriteInt32(m.LParam, 4, caption);
+                Marshal.WriteInt32(m.LParam, 4, top);
             }
             // A maximized window extends past the monitor by its frame. Clamping the client area
             // to the working area keeps content on screen and clear of the taskbar.
